@@ -30,6 +30,12 @@ namespace Fenlalio.Practices.LatePersisterService
         private object _executionLock = new object();
         private static DateTime? _expiringCreditsNotification = null;
 
+        public CreditAgentService()
+        {
+            this.ServiceName = "CreditAgentService";
+            log = this.EventLog;
+        }
+
         protected override void ExecuteInternal()
         {
             lock (_executionLock)

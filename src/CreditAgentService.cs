@@ -45,8 +45,8 @@ namespace Fenlalio.Practices.LatePersisterService
                 // The empty list is still passed to the helper.
                 if (files != null)
                 {
-                    // Each file is opened and deserialized here. An unreadable file throws out of
-                    // this call before the transaction starts and before any file is deleted.
+                    // Each file is opened and deserialized here. An unreadable file keeps the Id 0,
+                    // so it is kept and listed below.
                     var filesWithoutResources = GetEntries(files);
 
                     using (var trans = new BusinessTransaction(typeof(CreditAgentService).FullName,
@@ -61,10 +61,10 @@ namespace Fenlalio.Practices.LatePersisterService
                         var notProcessedFiles = new StringBuilder();
                         foreach (var file in files.Keys)
                         {
-                            // A file is kept only when its entry's Id is among those that were not
-                            // processed. Every other file is deleted, and so is every file when
-                            // the helper returns null.
-                            if (notProcessed != null && notProcessed.Exists(inList => inList.Id == files[file]))
+                            // A file is kept when it was unreadable or its entry's Id is among those
+                            // that were not processed. Every other file is deleted, and so is every
+                            // read file when the helper returns null.
+                            if (files[file] == 0 || notProcessed != null && notProcessed.Exists(inList => inList.Id == files[file]))
                             {
                                 notProcessedFiles.AppendLine(file.Name);
                                 continue;
@@ -193,16 +193,23 @@ namespace Fenlalio.Practices.LatePersisterService
                 {
                     var file = files.Keys.ElementAt(i);
                     CreditQueueEntry cqe = null;
-                    using (FileStream fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    try
                     {
-                        cqe = (CreditQueueEntry)BaseEntityDeserializer.DeserializeFromBinary(fs);
+                        using (FileStream fs = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
+                            cqe = (CreditQueueEntry)BaseEntityDeserializer.DeserializeFromBinary(fs);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        continue;
                     }
                     // Ids start at 1 and follow the position in the key order, so the first file
                     // gets 1, the second 2, and so on. The Id links each entry back to its file
                     // when the caller matches the entries it could not process.
                     cqe.Id = i + 1;//1 based as to not condern with lastReturn==0 
                     // This overwrites the placeholder 0 set by GetFiles, so after this loop every
-                    // file in the dictionary is mapped to the Id of its entry.
+                    // file that was read is mapped to the Id of its entry.
                     files[file] = cqe.Id;
                     entityList.Add(cqe);
                 }

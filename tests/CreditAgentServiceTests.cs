@@ -67,10 +67,11 @@ namespace Fenlalio.Practices.LatePersisterService.Tests
             var job = StartedAndStopped();
             Enqueue("acme", "ACME", 130);
             Enqueue("globex", "GLOBEX", 5);
+            File.WriteAllText(Path.Combine(Queue, "broken" + CreditAgentService.EXTENSION), "not a queue entry");
 
             job.Execute();
 
-            Assert.Equal(new[] { "globex.CREDITQUEUE" }, Directory.GetFiles(Queue).Select(Path.GetFileName));
+            Assert.Equal(new[] { "broken.CREDITQUEUE", "globex.CREDITQUEUE" }, Directory.GetFiles(Queue).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(new[] { "0", "20" }, Values("Credit", "ACME", "Credits"));
         }
 
@@ -99,18 +100,10 @@ namespace Fenlalio.Practices.LatePersisterService.Tests
         {
             IDebugableJob job = new CreditAgentService();
             job.Start();
-            try
-            {
-                for (var i = 0; i < 50 && Values("Resource", "GLOBEX", "Enabled")[0] == "true"; i++)
-                {
-                    Thread.Sleep(100);
-                }
-                Assert.Equal(new[] { "false" }, Values("Resource", "GLOBEX", "Enabled"));
-            }
-            finally
-            {
-                job.Stop();
-            }
+            Thread.Sleep(2500);
+            job.Stop();
+
+            Assert.Equal(new[] { "false" }, Values("Resource", "GLOBEX", "Enabled"));
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Fenlalio.Practices.LatePersisterService
                 {
                     // Each file is opened and deserialized here. An unreadable file keeps the Id 0,
                     // so it is kept and listed below.
-                    var filesWithoutResources = GetEntries(files);
+                    var queueEntries = GetEntries(files);
 
                     using (var trans = new BusinessTransaction(typeof(CreditAgentService).FullName,
                         new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.UtcNow },
@@ -57,7 +57,7 @@ namespace Fenlalio.Practices.LatePersisterService
                         // The helper returns the entries it could not apply. It is matched to
                         // files only by the Id given in GetEntries, so that numbering has to stay
                         // stable until this loop finishes.
-                        var notProcessed = EventCreditManagementHelper.EnterPointActivityDetails(false, filesWithoutResources);
+                        var notProcessed = EventCreditManagementHelper.EnterPointActivityDetails(false, queueEntries);
                         var notProcessedFiles = new StringBuilder();
                         foreach (var file in files.Keys)
                         {

@@ -167,14 +167,13 @@ namespace Fenlalio.Practices.LatePersisterService
         /// </summary>
         private Dictionary<FileInfo, long> GetFiles()
         {
-            string folder = _latePersistFolder;
             var files = new Dictionary<FileInfo, long>();
 
-            if (!Directory.Exists(folder))
+            if (!Directory.Exists(_latePersistFolder))
             {
-                Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(_latePersistFolder);
             }
-            DirectoryInfo di = new DirectoryInfo(folder);
+            DirectoryInfo di = new DirectoryInfo(_latePersistFolder);
             var list = di.GetFiles("*" + EXTENSION);
             foreach (var file in list)
             {
@@ -188,7 +187,6 @@ namespace Fenlalio.Practices.LatePersisterService
             EntityList<CreditQueueEntry> entityList = new EntityList<CreditQueueEntry>();
             if (files != null && files.Count > 0)
             {
-                entityList = new EntityList<CreditQueueEntry>();
                 for (int i = 0; i < files.Keys.Count; i++)
                 {
                     var file = files.Keys.ElementAt(i);

@@ -205,7 +205,7 @@ namespace Fenlalio.Practices.LatePersisterService
                     // Ids start at 1 and follow the position in the key order, so the first file
                     // gets 1, the second 2, and so on. The Id links each entry back to its file
                     // when the caller matches the entries it could not process.
-                    cqe.Id = i + 1;//1 based as to not condern with lastReturn==0 
+                    cqe.Id = i + 1;//1 based so that no Id is the placeholder 0
                     // This overwrites the placeholder 0 set by GetFiles, so after this loop every
                     // file that was read is mapped to the Id of its entry.
                     files[file] = cqe.Id;
